@@ -18,6 +18,10 @@
 void *mono_domain_get(void);
 void *mono_thread_attach(void *domain);
 void mono_thread_detach(void *thread);
+void *mono_threads_enter_gc_safe_region(void **stackdata);
+void mono_threads_exit_gc_safe_region(void *cookie, void **stackdata);
+void *mono_threads_enter_gc_unsafe_region(void **stackdata);
+void mono_threads_exit_gc_unsafe_region(void *cookie, void **stackdata);
 void *mono_image_loaded(const char *name);
 void *mono_class_from_name(void *image, const char *name_space, const char *name);
 void *mono_class_get_method_from_name(void *klass, const char *name, int param_count);
@@ -107,10 +111,14 @@ static void Post(struct waveout *w, WAVEHDR *h)
   intptr_t lparam=(intptr_t)h;
   void *args[4]={&w->hwnd, &msg, &wparam, &lparam};
   void *exc=NULL;
+  void *stackdata;
+  void *cookie;
 
   h->dwFlags=(h->dwFlags & ~WHDR_INQUEUE) | WHDR_DONE;
   if(!w->hwnd)
     return;
+  /* managed code runs in GC-unsafe mode; the caller may be in a P/Invoke or a blocking wait */
+  cookie=mono_threads_enter_gc_unsafe_region(&stackdata);
   if(!method)
   {
     void *image=mono_image_loaded("System.Windows.Forms");
@@ -119,6 +127,7 @@ static void Post(struct waveout *w, WAVEHDR *h)
   }
   if(method)
     mono_runtime_invoke(method, NULL, args, &exc);
+  mono_threads_exit_gc_unsafe_region(cookie, &stackdata);
 }
 
 static void Output(struct waveout *w, WAVEHDR *h)
@@ -142,6 +151,9 @@ static void *Play(void *arg)
 {
   struct waveout *w=arg;
   void *thread=mono_thread_attach(w->domain);
+  void *stackdata;
+  /* blocked in the waits below, the thread must not hold up the GC's stop-the-world */
+  void *cookie=mono_threads_enter_gc_safe_region(&stackdata);
 
   pthread_mutex_lock(&lock);
   while(!w->closing)
@@ -173,6 +185,7 @@ static void *Play(void *arg)
     Post(w, h);
   }
   pthread_mutex_unlock(&lock);
+  mono_threads_exit_gc_safe_region(cookie, &stackdata);
   mono_thread_detach(thread);
   return NULL;
 }
