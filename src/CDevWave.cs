@@ -220,7 +220,7 @@ namespace FDCBGMplay
         if(ret==0)
         {
           bool isOK=(wout.dwFormats & 0x800)==0x800 &&
-                    wout.wChannels>=2 && true;
+                    wout.wChannels>=2;
 
           devWaveInfo dwi;
           dwi.isOk=isOK;
@@ -443,7 +443,7 @@ namespace FDCBGMplay
         wavhdr[0].dwUser=(IntPtr)i;
         wavhdr[0].dwLoops=0;
 
-        q_gch_wh_playing.Enqueue((GCHandle)gch_wh_playing_temp);
+        q_gch_wh_playing.Enqueue(gch_wh_playing_temp);
 
         waveOutPrepareHeader(hwo,
                              ref wavhdr[0],
