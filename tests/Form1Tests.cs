@@ -14,7 +14,7 @@ public class FormsCollection
 {
 }
 
-// The jobs of the player, through Form1 as the program joins it, on the winmm stand-in (stubs/)
+// What the player does, through Form1 as the program joins it, on the winmm stand-in (stubs/)
 [Collection("forms")]
 public class Form1Tests: IDisposable
 {
